@@ -488,7 +488,7 @@ namespace TaldeTec
                 // chain.
                 Exception e = ex.GetBaseException();
                 var b = Api.Body(
-                    "appVersion", "3.1.2",
+                    "appVersion", AppInfo.Version,
                     "windowsVersion", Environment.OSVersion.Version + (Environment.Is64BitOperatingSystem ? " 64-bit" : string.Empty),
                     "error", Trim(Log.Redact(e.GetType().Name + ": " + e.Message), 1000),
                     "stack", Trim(Log.Redact(ex.ToString()), 6000));

@@ -22,7 +22,7 @@ namespace TaldeTec
             if (c is Stack || c is Row || c is Grid) c.PerformLayout();
         }
 
-        public static T Flex<T>(T c) where T : Control { c.Tag = "flex"; return c; }
+        public static T Flex<T>(this T c) where T : Control { c.Tag = "flex"; return c; }
         public static T Natural<T>(T c) where T : Control { c.Tag = "natural"; return c; } // Eigenmaß, kein flex
         public static bool IsFlex(Control c) { return "flex".Equals(c.Tag as string); }
         /// <summary>

@@ -300,7 +300,7 @@ namespace TaldeTec
             left.Add(issueRow);
 
             int max = config.IssueMaxChars;
-            var input = new InputBox("e.g. My PC freezes when I open games", navy: true);
+            var input = new InputBox("e.g. My PC freezes when I open games", onNavy: true);
             input.Box.MaxLength = max;
             input.Box.Text = homeDraft;
             // The counter shows how many characters are used against the limit, such as "12 / 500"

@@ -87,7 +87,7 @@ namespace TaldeTec
                 pcStaticReading = true;
                 // CPU model, Windows version and build: read once, off the UI thread.
                 Task.Factory.StartNew(() => { SystemInfo.ReadStatic(pc); SystemInfo.ReadTopProcess(pc); })
-                    .ContinueWith(t => Ui(UpdateLiveTiles));
+                    .ContinueWith(t => { pcStaticRead = true; Ui(() => { UpdateLiveTiles(); UpdateStaticLines(); }); });
             }
 
             int tick = 0;
@@ -104,7 +104,7 @@ namespace TaldeTec
 
                 // What's running is slower-moving, so it's read every tenth tick (~20s) off
                 // the timer thread — a process listing is noticeably heavier than a counter.
-                if (tick % 10 == 0) Background(() => SystemInfo.ReadTopProcess(pc), false);
+                if (tick % 10 == 0) Task.Factory.StartNew(() => SystemInfo.ReadTopProcess(pc));
                 tick++;
             };
             liveTimer.Start();
@@ -644,7 +644,7 @@ namespace TaldeTec
         }
 
         // Builds the page shell: title row plus room for the route's own content
-        Stack NewPage(string key, string navKey, string title, string subtitle,
+        Stack NewPage(string key, string navKey, string title = null, string subtitle = null,
             params Control[] actions)
         {
             current = key;

@@ -20,8 +20,6 @@ namespace TaldeTec
     {
         /// <summary>The fixes already sent.</summary>
         private static readonly HashSet<String> fixesSent = new HashSet<String>();
-        /// <summary>The live status shown on the home page: date and time, CPU, RAM, temperature, fans, top process.</summary>
-        private static readonly PcSnapshot pc = new PcSnapshot();
         /// <summary>How long a saved .zip may wait to be unlocked before it is thrown away.</summary>
         private static readonly TimeSpan PendingLife = TimeSpan.FromMinutes(110);
 
@@ -149,6 +147,10 @@ namespace TaldeTec
             {
                 ShowResults();
             }
+            // Covers the window while the upload runs; it removes itself once unlocking ends.
+            UnlockOverlay overlay = new UnlockOverlay(() => unlocking) { Dock = DockStyle.Fill };
+            host.Controls.Add(overlay);
+            overlay.BringToFront();
             // Read now, because last is replaced when the unlock succeeds.
             String issue = last.YouSaid ?? String.Empty;
             String zip = PendingZip;
@@ -315,6 +317,20 @@ namespace TaldeTec
             }
         }
 
+        /// <summary>The Back / Home bar of a page opened on its own.</summary>
+        private Header ResultsHeader()
+        {
+            Header head = new Header();
+            head.Home.Click += delegate { Go("home"); };
+            return head;
+        }
+
+        /// <summary>The card a page opened on its own lays its content in.</summary>
+        private Panel Workspace()
+        {
+            return new Card { Padding = new Padding(UI.P(28), UI.P(24), UI.P(28), UI.P(24)) };
+        }
+
         /// <summary>
         /// The sign-in screen: shows a code, opens the browser and checks until the sign-in is
         /// approved, fails or expires.
@@ -328,12 +344,12 @@ namespace TaldeTec
             Header head = ResultsHeader();
             head.Back.Visible = true;
             head.HomeEnabled = false;
-            Controls.Add(head);
+            NewPage("signin", string.Empty).Add(head);
 
             Panel area = Workspace();
             Stack stack = new Stack { Margin = new Padding(UI.P(24), UI.P(24), UI.P(24), UI.P(24)) };
 
-            Stack column = new Stack { Width = UI.S(560) };
+            Stack column = new Stack { Width = UI.P(560) };
 
             Label headline = UI.L("Sign in to get your fixes", 18f, true);
             column.Add(headline);
@@ -360,7 +376,8 @@ namespace TaldeTec
 
             stack.Add(column);
             area.Controls.Add(stack);
-            Controls.Add(area);
+            page.Add(area);
+            EndPage();
 
             Boolean done = false;
             System.Windows.Forms.Timer poll = null;
@@ -536,6 +553,28 @@ namespace TaldeTec
                 };
                 poll.Start();
             });
+        }
+    }
+
+    /// <summary>The bar above a page opened on its own, such as sign-in: Back, Forward and Home.</summary>
+    internal class Header : Row
+    {
+        public readonly Btn Back, Forward, Home;
+
+        public Header()
+        {
+            Gap = UI.P(8);
+            // Back and Forward show only where a page asks for them.
+            Back = Add(new Btn("← Back", Btn.Kind.Ghost) { Visible = false });
+            Forward = Add(new Btn("Forward", Btn.Kind.Ghost, "arrow-right") { Visible = false });
+            Add(Layouts.Filler());
+            Home = Add(new Btn("Home", Btn.Kind.Ghost, "home"));
+        }
+
+        public Boolean HomeEnabled
+        {
+            get { return Home.Visible; }
+            set { Home.Visible = value; }
         }
     }
 

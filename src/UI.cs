@@ -390,7 +390,7 @@ namespace TaldeTec
         public float CenterSize = 20f;
         public int Thickness = 12;
 
-        public Ring(int size) { Size = new Size(UI.P(size), UI.P(size)); }
+        public Ring(int size = 64) { Size = new Size(UI.P(size), UI.P(size)); }
 
         protected override void OnPaint(PaintEventArgs e)
         {

@@ -16,7 +16,7 @@ namespace TaldeTec
 
         public UnlockOverlay(Func<bool> stillShow)
         {
-            BackColor = Color.White;
+            BackColor = UI.Bg;
             // Double buffering with all painting in WM_PAINT avoids flicker from the 40 ms
             // repaints.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
@@ -46,7 +46,7 @@ namespace TaldeTec
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            g.Clear(Color.White);
+            g.Clear(UI.Bg);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint
                 .AntiAliasGridFit;
             double secs = (DateTime.Now - start).TotalSeconds;

@@ -28,6 +28,12 @@ namespace TaldeTec
             return t;
         }
 
+        /// <summary>Copies text; another program holding the clipboard is not worth an error.</summary>
+        public static void CopyToClipboard(string text)
+        {
+            try { Clipboard.SetText(text); } catch { }
+        }
+
         /// <summary>A code box on its own recessed panel in the code background colour.</summary>
         public static Card CodeCard(string text, int lines, out TextBox box)
         {

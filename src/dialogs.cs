@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 
@@ -146,7 +147,7 @@ namespace TaldeTec
     }
 
     /// <summary>
-    /// Asks before a sweep's fix runs anything, and shows the exact commands it would run.
+    /// Asks before the chosen fixes run anything, and shows the exact commands they would run.
     /// </summary>
     internal class FixConfirmDialog : DialogBase
     {
@@ -156,12 +157,18 @@ namespace TaldeTec
         public Boolean Approved;
         public Boolean RestorePoint;
 
-        public FixConfirmDialog(FixPlan plan, Boolean lessonsAvailable, String sweepTitle)
-            : base("Run this sweep?", 640)
+        public FixConfirmDialog(List<FixPlan> plans, Boolean restorePointDefault)
+            : base(plans.Count == 1 ? "Run this fix?" : "Run these fixes?", 640)
         {
             // Every count and list below covers only the commands that will run, not the ones held
             // back.
-            List<FixCommand> all = plan.Runnable;
+            List<FixCommand> all = new List<FixCommand>();
+            Int32 blocked = 0;
+            foreach (FixPlan plan in plans)
+            {
+                all.AddRange(plan.Runnable);
+                blocked += plan.Blocked.Count();
+            }
             Int32 slow = 0;
             foreach (FixCommand c in all)
             {
@@ -170,28 +177,26 @@ namespace TaldeTec
                     slow++;
                 }
             }
-            Int32 repairs = plan.Count;
-            Int32 blocked = plan.Blocked.Count;
-            // Distinct step titles, in the order first seen.
+            Int32 repairs = all.Count;
+            // Distinct finding titles, in the order chosen.
             List<String> sent = new List<String>();
-            foreach (FixCommand c in all)
+            foreach (FixPlan plan in plans)
             {
-                if (!String.IsNullOrEmpty(c.StepTitle) && !sent.Contains(c.StepTitle))
+                if (!String.IsNullOrEmpty(plan.IssueTitle) && !sent.Contains(plan.IssueTitle))
                 {
-                    sent.Add(c.StepTitle);
+                    sent.Add(plan.IssueTitle);
                 }
             }
 
             Body.Add(UI.L("Here's what you're about to let this program run", 14f, true));
-            Body.Add(UI.L("Everything below is written down in full. When you say so, it's run exactly as written — read it first if you'd rather check a single line than trust the "
-                + plan.Solutions + " sweep it came from.", 9.5f, false, UI.C.Text2));
-            // Without step titles, a plural count of problems is shown instead of a list.
-            Body.Add(UI.L(repairs + " repairs for " + (sent.Count == 0 ? Issue.Plural(plan.Solutions, "problem").ToLower() : "these problems:"), 9.5f, false, UI.C.Text2));
+            Body.Add(UI.L("Everything below is written down in full. When you say so, it's run exactly as written — read it first if you'd rather check each line yourself.", 9.5f, false, UI.C.Text2));
+            // Without finding titles, a plural count of problems is shown instead of a list.
+            Body.Add(UI.L(Widgets.Plural(repairs, "repair") + " for " + (sent.Count == 0 ? Widgets.Plural(plans.Count, "problem") : "these problems:"), 9.5f, false, UI.C.Text2));
 
             Card facts = new Card
             {
-                Fill = UI.C.Bg, Radius = 8, BorderWidth = 1, Padding = new Padding(18, 10, 18, 12),
-                Gap = 6
+                Fill = UI.C.Bg, Radius = 8, Padding = new Padding(UI.P(18), UI.P(10), UI.P(18), UI.P(12)),
+                Gap = UI.P(6)
             };
             if (sent.Count > 0)
             {
@@ -204,7 +209,7 @@ namespace TaldeTec
             TextBox codeBox;
             code = new Card
             {
-                Fill = UI.Console, Radius = 8, Padding = new Padding(14, 10, 14, 12), Visible = false
+                Fill = UI.C.CodeBg, Radius = 8, Padding = new Padding(UI.P(14), UI.P(10), UI.P(14), UI.P(12)), Visible = false
             };
             List<String> lines = new List<String>();
             for (int i = 0; i < all.Count; i++)
@@ -213,9 +218,9 @@ namespace TaldeTec
                 // toggle.
                 lines.Add((i + 1) + "  " + all[i].Text);
             }
-            codeBox = Widgets.MakeCode(String.Join(Environment.NewLine, lines.ToArray()), 10);
+            codeBox = Widgets.Code(String.Join(Environment.NewLine, lines.ToArray()), 10);
             codeBox.Dock = DockStyle.None;
-            codeBox.BackColor = UI.Console;
+            codeBox.BackColor = UI.C.CodeBg;
             // Room for 11 lines of 20 px plus 8 px above and below. At 100% scale that is 220 + 16
             // = 236 px.
             codeBox.Height = UI.P(11 * 20) + UI.P(8) * 2;
@@ -233,98 +238,38 @@ namespace TaldeTec
             };
             Body.Add(toggle);
             Body.Add(code);
-            // Slowest is in minutes. A warning appears only when one step may take more than 8.
-            if (plan.Slowest > 8)
+            // A warning appears only when a Windows repair scan or disk check is among the steps.
+            if (slow > 0)
             {
-                Boolean reinstall = false;
-                foreach (FixCommand c in all)
-                {
-                    if (FixPlan.IsReinstallCommand(c.Text))
-                    {
-                        reinstall = true;
-                    }
-                }
-                Body.Add(UI.L(reinstall
-                        ? "It will download and install Windows' components again, so this can take a while and depends on how fast the download is."
-                        : "This one step can take up to " + plan.Slowest + " minutes without any visible progress.", 8.5f, false, UI.C.Amber));
-            }
-            if (repairs == 0)
-            {
-                Body.Add(UI.L("Writing it down cannot repair what it would have run. Scan again if a problem is still there.", 8.5f, false, UI.C.Text2));
+                Body.Add(UI.L((slow == 1 ? "One step" : slow + " steps") + " can take 15 to 60 minutes without any visible progress.", 8.5f, false, UI.C.Amber));
             }
             if (blocked > 0)
             {
-                // Reuses the "Medium" severity colours for the held-back badge.
-                UI.Severity("Medium", out String held, out Color heldTint, out Color heldText);
+                // Reuses the rank 1 (medium) severity colours for the held-back badge.
+                UI.Severity(1, out String held, out Color heldTint, out Color heldText);
                 Body.Add(new Badge(blocked + " held back from running automatically", heldTint, heldText, null, 8f));
-                Body.Add(UI.L("Some commands in these sweeps aren't precise enough for the app to run by itself — they need the exact path or file name it names. "
-                    + "Written down below is every command exactly as the sweep has it.", 8.5f, false, UI.C.Text2));
+                Body.Add(UI.L("Some steps aren't safe for the app to run by itself — they could do harm, or need a path or name filled in. "
+                    + "Details shows each one with the reason, so you can do it yourself if you're sure.", 8.5f, false, UI.C.Text2));
             }
-            Body.Add(UI.L("Writing things down, applying a setting, or removing updates doesn't run anything."
-                + (slow > 0 ? " Some repair downloads can take a while." : " The steps aren't applied automatically."), 8.5f, false, UI.C.Text2));
+            Body.Add(UI.L("None of these commands changes the system until you let it run, and Windows may ask for permission once more after this.", 8.5f, false, UI.C.Amber));
 
-            Int32 held0 = 0;
-            foreach (FixCommand c in all)
+            // Copied once up front, so an untouched box still reports the caller's default.
+            CheckBox restore = new CheckBox
             {
-                if (FixPlan.ReferencesAny(c.Text, "security identifiers", "trustworthy", "[string]::"))
-                {
-                    held0++;
-                }
-            }
-            Body.Add(held0 == 0
-                ? UI.L("None of the commands in this one changes the system until you let it run, and you will be asked once more after this.", 8.5f, false, UI.C.Amber)
-                : UI.L(held0 == 1
-                    ? "One of the commands in this one is permanent — it changes the system itself (writing down a system image). Your system drive needs about " + plan.PermanentDriveGb + " GB free."
-                    : held0 + " of the commands in this one are permanent — they change the system itself (writing down a system image). Your system drive needs about " + plan.PermanentDriveGb + " GB free; the other writes only need about " + plan.DriveMb + " MB.", 8.5f, false, UI.C.Amber));
-
-            // The one thing with a real cost if it goes wrong — so the confirmation offers a restore point.
-            if (plan.HasPermanent && PermanentSafetyNet.Available())
-            {
-                String had = PermanentSafetyNet.Existing();
-                facts.Add(had != null
-                    ? UI.L("Restore points already exist on this PC, so these repairs are unlikely to find more space to write into.", 8.5f, false, UI.C.Amber)
-                    : UI.L("Create a restore point first so you can step back out of this. A single one can take up to " + PermanentSafetyNet.MaximumMinutes + " minutes, and the limit on how many this computer keeps will rotate old ones out.", 8.5f, false, UI.C.Text2));
-                // Ticked by default only when no restore point exists yet.
-                CheckBox restore = new CheckBox
-                {
-                    Text = "Create a restore point first", AutoSize = true, Checked = had == null,
-                    Font = UI.F(9f), ForeColor = UI.C.Text2
-                };
-                // Copied once up front, so an untouched box still reports its default.
-                RestorePoint = restore.Checked;
-                restore.CheckedChanged += delegate { RestorePoint = restore.Checked; };
-                facts.Add(restore);
-            }
-
-            if (lessonsAvailable)
-            {
-                Card lessons = new Card { Fill = UI.C.BlueSoft, Edge = UI.C.BlueEdge, Accent = UI.C.Blue, Radius = 8, Padding = new Padding(16, 10, 14, 10) };
-                Row lessonsRow = new Row { Gap = 10, CenterV = true };
-                lessonsRow.Add(UI.L(sweepTitle + " — the steps behind this, in plain language", 9f));
-                Btn show = new Btn("Explain it", Btn.Kind.Blue);
-                // The lessons window is placed from this dialog's location.
-                show.Click += delegate { Widgets.ShowLessons(Location, sweepTitle, sent); };
-                lessonsRow.Add(show).Margin = new Padding(0, 0, 0, 0);
-                lessons.Add(lessonsRow);
-                Body.Add(lessons);
-            }
+                Text = "Create a restore point first", AutoSize = true, Checked = restorePointDefault,
+                Font = UI.F(9f), ForeColor = UI.C.Text2
+            };
+            RestorePoint = restore.Checked;
+            restore.CheckedChanged += delegate { RestorePoint = restore.Checked; };
+            facts.Add(restore);
 
             Footer.AlignRight = true;
-            Label keep = new Label
-            {
-                AutoSize = false,
-                Text = "Keeps the problems in place" + Environment.NewLine + "the scan already reported",
-                TextAlign = ContentAlignment.MiddleLeft, Dock = DockStyle.Left,
-                Width = UI.S(210), ForeColor = UI.C.Muted, Font = UI.F(8f),
-                Padding = new Padding(18, 0, 0, 0)
-            };
-            Footer.Add(keep);
-            Footer.Add(new Btn("Keep everything", Btn.Kind.Blue, null, false)).Click += delegate
+            Footer.Add(new Btn("Cancel", Btn.Kind.Secondary, null, false)).Click += delegate { Close(); };
+            Footer.Add(new Btn(plans.Count == 1 ? "Run the fix" : "Run " + plans.Count + " fixes", Btn.Kind.Primary, null, false)).Click += delegate
             {
                 Approved = true;
                 Close();
             };
-            Footer.Add(new Btn("Cancel", Btn.Kind.Secondary, null, false)).Click += delegate { Close(); };
 
             // This first fit happens before an owner is set. OnLoad fits again to centre over the
             // owner.
