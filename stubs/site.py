@@ -10,7 +10,7 @@ changes an account's plan.
     python3 stubs/site.py --port 8765 [--log FILE] [--min-version 3.0.0]
                           [--offer-update FILE [--offer-version 3.1.0]] [--parent-pid PID]
 """
-import argparse, hashlib, html, io, json, os, re, secrets, sys, threading, time, traceback, uuid, zipfile
+import argparse, hashlib, html, io, json, os, re, secrets, threading, time, traceback, uuid, zipfile
 from datetime import datetime, timedelta, timezone
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, quote, urlsplit

@@ -55,8 +55,6 @@ namespace TaldeTec.Tests
             Assert.Equal(TestSite.Url + "/pricing", config.Url("pricing", "/elsewhere"));
             Assert.Equal(TestSite.Url + "/report/a%20b", config.ReportUrl("a b"));
             Assert.True(config.Feature("daysBack"));
-            UpdateInfo update = UpdateInfo.From(config);
-            Assert.False(update.Available || update.Required);
         }
 
         [Fact]

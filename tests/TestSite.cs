@@ -3,30 +3,30 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.CompilerServices;
 using System.Threading;
 
-namespace System.Runtime.CompilerServices
-{
-    // net48 lacks this attribute; the compiler honours any class with this name.
-    [AttributeUsage(AttributeTargets.Method)]
-    internal sealed class ModuleInitializerAttribute : Attribute { }
-}
+[assembly: Xunit.TestFramework("TaldeTec.Tests.SiteFramework", "TaldeTec.Tests")]
 
 namespace TaldeTec.Tests
 {
+    /// <summary>Starts the stand-in site before xunit looks at any test.</summary>
+    public class SiteFramework : Xunit.Sdk.XunitTestFramework
+    {
+        public SiteFramework(Xunit.Abstractions.IMessageSink sink) : base(sink) { TestSite.Start(); }
+    }
+
     /// <summary>
     /// Starts the stand-in site (stubs/site.py) once for the whole test run and points the app at it
     /// and at a fresh data folder, before any test touches AppInfo.
     /// </summary>
     internal static class TestSite
     {
-        public static string Root, Url, DataDir;
+        public static string Root, Url, DataDir, UpdateFile;
         private static Process site;
 
-        [ModuleInitializer]
         internal static void Start()
         {
+            if (site != null) return;
             Root = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(Root, "stubs", "site.py"))) Root = Path.GetDirectoryName(Root.TrimEnd('/', '\\'));
             DataDir = Path.Combine(Path.GetTempPath(), "taldetec-tests-" + Guid.NewGuid().ToString("N"));
@@ -38,13 +38,16 @@ namespace TaldeTec.Tests
             Url = "http://127.0.0.1:" + port;
             Environment.SetEnvironmentVariable("TALDETEC_SITE", Url);
             Environment.SetEnvironmentVariable("TALDETEC_DATA", DataDir);
-            site = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "site.py") + "\" --port " + port)
+            // The site offers this file as a newer version, for the update tests.
+            UpdateFile = Path.Combine(DataDir, "TaldeTec-Setup.exe");
+            File.WriteAllText(UpdateFile, "installer " + Guid.NewGuid());
+            site = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Root, "stubs", "site.py") + "\" --port " + port
+                + " --offer-update \"" + UpdateFile + "\" --parent-pid " + Process.GetCurrentProcess().Id)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true });
             site.OutputDataReceived += (s, e) => { };
             site.ErrorDataReceived += (s, e) => { };
             site.BeginOutputReadLine();
             site.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { site.Kill(); } catch { } };
             for (int i = 0; i < 100; i++)
             {
                 try { using (var c = new TcpClient("127.0.0.1", port)) return; }
