@@ -60,6 +60,7 @@ namespace TaldeTec.Tests
     }
 
     /// <summary>The fix job through the real runner (pwsh here): one outcome per command.</summary>
+    [Collection("history")]
     public class FixRunTests
     {
         private static FixState Run(FixRun run, int n, Func<FixRun, bool> cancelWhen = null)

@@ -20,7 +20,7 @@ namespace TaldeTec.Tests
         }
 
         /// <summary>Sign-in as the app does it, with the browser's part done by a WebClient.</summary>
-        private static ApiResult SignIn(string email, out string deviceCode)
+        internal static ApiResult SignIn(string email, out string deviceCode)
         {
             ApiResult start = Call("POST", "/api/app/auth/start");
             Assert.True(start.Ok);
@@ -35,13 +35,13 @@ namespace TaldeTec.Tests
             return Call("POST", "/api/app/auth/poll", Api.Body("deviceCode", deviceCode));
         }
 
-        private static string Token(string email)
+        internal static string Token(string email)
         {
             string unused;
             return J.S(SignIn(email, out unused).Body, "token");
         }
 
-        private static string Unique(string what) { return what + Guid.NewGuid().ToString("N").Substring(0, 8); }
+        internal static string Unique(string what) { return what + Guid.NewGuid().ToString("N").Substring(0, 8); }
 
         [Fact]
         public void ConfigLoadsIntoSiteConfig()
