@@ -71,10 +71,13 @@ namespace TaldeTec.Tests
             return form;
         }
 
+        /// <summary>Signs out and closes; the window's timers are stopped, as ending the app would.</summary>
         private static void Close(MainForm form)
         {
             Call(form, "SignedOutLocally");
             form.Close();
+            foreach (FieldInfo t in typeof(MainForm).GetFields(Members).Where(x => x.FieldType == typeof(System.Windows.Forms.Timer)))
+                ((IDisposable)t.GetValue(form))?.Dispose();
             form.Dispose();
         }
 
@@ -220,6 +223,93 @@ namespace TaldeTec.Tests
             Assert.True(overlay);
             Assert.Equal(free.When, ((ScanResult)Field(form, "last")).When);
             Close(form);
+        }
+
+        [Fact]
+        public void ScanErrorsShowTheirPages()
+        {
+            MainForm form = Open();
+            Func<string> title = () => All(form).OfType<Label>().First().Text;
+            Call(form, "ScanServerError", new ApiResult { Status = 429, Body = J.Parse("{\"error\":\"free_limit\"}") }, "slow", 7);
+            Assert.Equal("You're out of scans for now", title());
+            Call(form, "ScanCollectFailed", new System.ComponentModel.Win32Exception(1223), "slow", true, 7);
+            Assert.Equal("Permission wasn't given", title());
+            Call(form, "ScanServerError", new ApiResult { Status = 500 }, "slow", 7);
+            Assert.Equal("The scan didn't finish", title());
+            Call(form, "ScanCollectFailed", new OperationCanceledException(), "slow", true, 7);
+            Assert.Equal("home", Current(form));
+            Close(form);
+        }
+
+        [Fact]
+        public void SignedInPagesListThisPcAndWebsiteHistoryThenSignOutEndsTheToken()
+        {
+            string token = SiteTests.Token(SiteTests.Unique("acct") + "@example.com");
+            Analysed(token, "storage.json", "{\"volumes\":[{\"name\":\"C:\",\"sizeGb\":200,\"freeGb\":3}]}");
+            TokenStore.Save(token);
+            MainForm form = Open();
+            Assert.True(Pump(() => (bool)Field(form, "signedIn")));
+            Call(form, "Go", "account");
+            Assert.True(Pump(() => All(form).Any(c => c.Text == "This PC · active now")));
+            Call(form, "Go", "history");
+            Assert.True(Pump(() => ((List<HistoryItem>)Field(form, "websiteScans")).Count == 1));
+            using (new Dialogs(form, d => All(d).OfType<Button>().First(b => b.Text.Contains("Yes")).PerformClick()))
+            {
+                Call(form, "SignOut");
+                Assert.True(Pump(() => !(bool)Field(form, "signedIn")));
+            }
+            Assert.Null(TokenStore.Load());
+            Assert.Equal(401, Api.Call("GET", "/api/app/me", null, 20, true, token).Status);
+            Close(form);
+        }
+
+        [Fact]
+        public void ThemeSettingSwitchesTheWindowAndIsKept()
+        {
+            MainForm form = Open();
+            Call(form, "Go", "settings");
+            Segmented theme = All(form).OfType<Segmented>().First(s => s.Items.Contains("Dark"));
+            try
+            {
+                theme.Selected = 2;
+                Assert.True(UI.C.Dark);
+                Assert.Equal("dark", Settings.Load().Theme);
+                Assert.True(Pump(() => form.BackColor == UI.C.Bg && Current(form) == "settings" && !theme.IsHandleCreated));
+            }
+            finally
+            {
+                Settings.Current.Theme = "system";
+                Settings.Current.Save();
+                UI.ApplyTheme("system");
+            }
+            Close(form);
+        }
+
+        [Fact]
+        public void ReportDetailsAndCompareShowTheFindings()
+        {
+            Func<string, string, object> finding = (title, cmd) => J.Parse("{\"title\":\"" + title + "\",\"severity\":\"critical\",\"description\":\"d\"," +
+                "\"detailedResolution\":{\"steps\":[{\"title\":\"s\",\"commands\":[\"" + cmd + "\"]}]}}");
+            Func<DateTime, object[], ScanResult> scan = (when, issues) => new ScanResult { When = when, Response = Api.Body("result", Api.Body("issues", issues)) };
+            ScanResult older = scan(DateTime.Now.AddDays(-2), new[] { finding("Disk full", "sfc /scannow"), finding("Old driver", "sfc /scannow") });
+            ScanResult newer = scan(DateTime.Now.AddDays(-1), new[] { finding("Disk full", "Remove-Item -Recurse C:\\\\Temp\\\\*") });
+
+            // Export (HTML and text) marks what was fixed.
+            var fixedKeys = new HashSet<string> { Issue.Key(newer.Issues[0]) };
+            Assert.Contains("✓ Fixed", ReportExport.Html(newer, fixedKeys));
+            Assert.Contains("[SERIOUS] Disk full  (fixed)", ReportExport.Text(newer, fixedKeys));
+
+            // Details give the reason a command is held back.
+            using (var details = new DetailsDialog(newer.Issues[0], false))
+                Assert.Contains(All(details), c => c.Text.Contains("because it deletes files"));
+
+            History.SaveScan(older);
+            History.SaveScan(newer);
+            using (var compare = new CompareDialog(History.List(200).Where(h => h.Kind == "scan").Take(2).ToList()))
+            {
+                Assert.Contains(All(compare), c => c.Text == "GONE SINCE " + older.When.ToString("MMM d").ToUpperInvariant() + " · 1");
+                Assert.Contains(All(compare), c => c.Text == "STILL THERE · 1");
+            }
         }
 
         [Fact]
