@@ -19,8 +19,13 @@ namespace TaldeTec.Tests
     /// methods against the stand-in site. Dialogs that open are recorded, then answered or closed.
     /// </summary>
     [Collection("history")]
-    public class AppTests
+    public class AppTests : IDisposable
     {
+        private MainForm form;
+
+        /// <summary>Signs out and closes the window, also after a failed test.</summary>
+        public void Dispose() { if (form != null) Close(form); }
+
         private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
 
         private static object Field(MainForm f, string name) { return typeof(MainForm).GetField(name, Members).GetValue(f); }
@@ -111,7 +116,7 @@ namespace TaldeTec.Tests
         [Fact]
         public void StartOpensHomeConnectedWithTheUpdateBanner()
         {
-            MainForm form = Open();
+            form = Open();
             Assert.True(Pump(() => All(form).OfType<Badge>().Any(b => b.Text == "Connected to taldetec.com")));
             // The Windows, Security and Network lines leave "Checking…" once this PC has been read.
             Row net = (Row)Field(form, "netLine");
@@ -119,13 +124,12 @@ namespace TaldeTec.Tests
             // The stand-in offers a newer build.
             Assert.True(Pump(() => ((Panel)Field(form, "banner")).Visible));
             Assert.Contains(All((Panel)Field(form, "banner")), c => c.Text.Contains("3.1.0 is available"));
-            Close(form);
         }
 
         [Fact]
         public void SignInPageLeavesNothingBehindAndSignsIn()
         {
-            MainForm form = Open();
+            form = Open();
             Call(form, "ShowSignIn");
             All(form).OfType<Header>().Single().Back.PerformClick();
             Assert.Equal(Field(form, "last") != null ? "results" : "home", Current(form));
@@ -140,7 +144,6 @@ namespace TaldeTec.Tests
             Assert.True(Pump(() => (bool)Field(form, "signedIn") && Current(form) != "signin"));
             Assert.Empty(All(form).OfType<Header>());
             Assert.Equal(Api.Token, TokenStore.Load());
-            Close(form);
         }
 
         [Fact]
@@ -152,24 +155,24 @@ namespace TaldeTec.Tests
                 Response = J.Parse("{\"analysisId\":\"link-1\",\"result\":{\"healthScore\":70,\"issues\":[{\"title\":\"Spooler stopped\",\"severity\":\"warning\"," +
                                    "\"detailedResolution\":{\"steps\":[{\"title\":\"Restart\",\"actions\":[{\"id\":\"restart-service\",\"params\":{\"name\":\"Spooler\"}}]}]}}]}}")
             });
-            Assert.True(OpenLink.Put("taldetec://fix?analysisId=link-1&title=Spooler%20stopped"));
-            var form = new MainForm();
+            // A link given at start for a report not scanned here: Home and a message.
+            Assert.True(OpenLink.Put("taldetec://fix?analysisId=not-here&title=x"));
+            form = new MainForm();
             using (var dialogs = new Dialogs(form))
             {
                 form.Show();
-                // Unpaid, so the fix of the named finding leads to the Upgrade dialog with both plans.
+                Assert.True(Pump(() => dialogs.Seen.Count == 1 && Current(form) == "home"));
+                Assert.True(Pump(() => ((SiteConfig)Field(form, "config")).Loaded));
+                // A link handed over by a second start: that scan's results, then the fix of the named
+                // finding, which unpaid is the Upgrade dialog with both plans.
+                Assert.True(OpenLink.Put("taldetec://fix?analysisId=link-1&title=Spooler%20stopped"));
                 Assert.True(Pump(() => dialogs.Seen.OfType<UpgradeDialog>().Any()));
-                Assert.Contains("|Fix Pass|", dialogs.Texts[0]);
-                Assert.Contains("|Pro|", dialogs.Texts[0]);
+                Assert.Contains("|Fix Pass|", dialogs.Texts[1]);
+                Assert.Contains("|Pro|", dialogs.Texts[1]);
                 Assert.Equal("results", Current(form));
                 Assert.Equal("link-1", ((ScanResult)Field(form, "last")).AnalysisId);
-
-                // A second start hands its link over; a report not scanned here gets a message.
-                Assert.True(OpenLink.Put("taldetec://fix?analysisId=not-here&title=x"));
-                Assert.True(Pump(() => Current(form) == "home" && dialogs.Seen.Count == 2));
                 Assert.False(OpenLink.Pending);
             }
-            Close(form);
         }
 
         [Fact]
@@ -180,7 +183,7 @@ namespace TaldeTec.Tests
             object issue = scan.Issues.Single(i => Issue.Id(i) == "stopped-services");
             SetPlan(email, "pro");
             TokenStore.Save(token);
-            MainForm form = Open();
+            form = Open();
             Assert.True(Pump(() => ((Account)Field(form, "me")).PaidOnThisPc));
             typeof(MainForm).GetField("last", Members).SetValue(form, scan);
             using (var dialogs = new Dialogs(form, d => All(d).OfType<Btn>().First(b => b.Text.StartsWith("Run")).PerformClick()))
@@ -196,7 +199,6 @@ namespace TaldeTec.Tests
             Assert.True(Pump(() => Received("fix-result").Contains(scan.AnalysisId)));
             Call(form, "Go", "fixes");
             Assert.Contains(All(form), c => c.Text == fix.Title);
-            Close(form);
         }
 
         [Fact]
@@ -204,7 +206,7 @@ namespace TaldeTec.Tests
         {
             string email = SiteTests.Unique("unlock") + "@example.com", token = SiteTests.Token(email);
             TokenStore.Save(token);
-            MainForm form = Open();
+            form = Open();
             Assert.True(Pump(() => (bool)Field(form, "signedIn")));
             Call(form, "StartScan", "My PC is slow", 7);
             Assert.True(Pump(() => Current(form) == "results", 120));
@@ -222,13 +224,12 @@ namespace TaldeTec.Tests
             Assert.True(Pump(() => ((ScanResult)Field(form, "last")).IsPro && !All(form).OfType<UnlockOverlay>().Any(), 60));
             Assert.True(overlay);
             Assert.Equal(free.When, ((ScanResult)Field(form, "last")).When);
-            Close(form);
         }
 
         [Fact]
         public void ScanErrorsShowTheirPages()
         {
-            MainForm form = Open();
+            form = Open();
             Func<string> title = () => All(form).OfType<Label>().First().Text;
             Call(form, "ScanServerError", new ApiResult { Status = 429, Body = J.Parse("{\"error\":\"free_limit\"}") }, "slow", 7);
             Assert.Equal("You're out of scans for now", title());
@@ -238,7 +239,6 @@ namespace TaldeTec.Tests
             Assert.Equal("The scan didn't finish", title());
             Call(form, "ScanCollectFailed", new OperationCanceledException(), "slow", true, 7);
             Assert.Equal("home", Current(form));
-            Close(form);
         }
 
         [Fact]
@@ -247,7 +247,7 @@ namespace TaldeTec.Tests
             string token = SiteTests.Token(SiteTests.Unique("acct") + "@example.com");
             Analysed(token, "storage.json", "{\"volumes\":[{\"name\":\"C:\",\"sizeGb\":200,\"freeGb\":3}]}");
             TokenStore.Save(token);
-            MainForm form = Open();
+            form = Open();
             Assert.True(Pump(() => (bool)Field(form, "signedIn")));
             Call(form, "Go", "account");
             Assert.True(Pump(() => All(form).Any(c => c.Text == "This PC · active now")));
@@ -260,13 +260,12 @@ namespace TaldeTec.Tests
             }
             Assert.Null(TokenStore.Load());
             Assert.Equal(401, Api.Call("GET", "/api/app/me", null, 20, true, token).Status);
-            Close(form);
         }
 
         [Fact]
         public void ThemeSettingSwitchesTheWindowAndIsKept()
         {
-            MainForm form = Open();
+            form = Open();
             Call(form, "Go", "settings");
             Segmented theme = All(form).OfType<Segmented>().First(s => s.Items.Contains("Dark"));
             try
@@ -282,7 +281,6 @@ namespace TaldeTec.Tests
                 Settings.Current.Save();
                 UI.ApplyTheme("system");
             }
-            Close(form);
         }
 
         [Fact]
@@ -290,7 +288,8 @@ namespace TaldeTec.Tests
         {
             Func<string, string, object> finding = (title, cmd) => J.Parse("{\"title\":\"" + title + "\",\"severity\":\"critical\",\"description\":\"d\"," +
                 "\"detailedResolution\":{\"steps\":[{\"title\":\"s\",\"commands\":[\"" + cmd + "\"]}]}}");
-            Func<DateTime, object[], ScanResult> scan = (when, issues) => new ScanResult { When = when, Response = Api.Body("result", Api.Body("issues", issues)) };
+            string id = SiteTests.Unique("cmp");
+            Func<DateTime, object[], ScanResult> scan = (when, issues) => new ScanResult { When = when, Response = Api.Body("analysisId", id, "result", Api.Body("issues", issues)) };
             ScanResult older = scan(DateTime.Now.AddDays(-2), new[] { finding("Disk full", "sfc /scannow"), finding("Old driver", "sfc /scannow") });
             ScanResult newer = scan(DateTime.Now.AddDays(-1), new[] { finding("Disk full", "Remove-Item -Recurse C:\\\\Temp\\\\*") });
 
@@ -305,7 +304,7 @@ namespace TaldeTec.Tests
 
             History.SaveScan(older);
             History.SaveScan(newer);
-            using (var compare = new CompareDialog(History.List(200).Where(h => h.Kind == "scan").Take(2).ToList()))
+            using (var compare = new CompareDialog(History.List(200).Where(h => h.AnalysisId == id).ToList()))
             {
                 Assert.Contains(All(compare), c => c.Text == "GONE SINCE " + older.When.ToString("MMM d").ToUpperInvariant() + " · 1");
                 Assert.Contains(All(compare), c => c.Text == "STILL THERE · 1");
