@@ -71,7 +71,10 @@ namespace TaldeTec
             finally { try { File.Delete(PidFile); } catch { } }
         }
 
-        /// <summary>Another copy left its process id here and is still alive.</summary>
+        /// <summary>
+        /// Another copy left its process id here and is still alive. A process started after the
+        /// file was written only reuses that id, so it doesn't count.
+        /// </summary>
         private static bool AlreadyRunning()
         {
             try
@@ -79,7 +82,7 @@ namespace TaldeTec
                 int pid;
                 if (!int.TryParse(File.ReadAllText(PidFile).Trim(), out pid) || pid == Process.GetCurrentProcess().Id) return false;
                 using (Process p = Process.GetProcessById(pid))
-                    return !p.HasExited && p.ProcessName == Process.GetCurrentProcess().ProcessName;
+                    return !p.HasExited && p.StartTime <= File.GetLastWriteTime(PidFile);
             }
             catch { return false; }
         }

@@ -124,6 +124,12 @@ namespace TaldeTec.Tests
             // The stand-in offers a newer build.
             Assert.True(Pump(() => ((Panel)Field(form, "banner")).Visible));
             Assert.Contains(All((Panel)Field(form, "banner")), c => c.Text.Contains("3.1.0 is available"));
+            // Not now hides that version.
+            All((Panel)Field(form, "banner")).OfType<Btn>().First(b => b.Text == "Not now").PerformClick();
+            Assert.False(((Panel)Field(form, "banner")).Visible);
+            Assert.Equal("3.1.0", Settings.Load().SkippedVersion);
+            Settings.Current.SkippedVersion = string.Empty;
+            Settings.Current.Save();
         }
 
         [Fact]
@@ -163,9 +169,12 @@ namespace TaldeTec.Tests
                 form.Show();
                 Assert.True(Pump(() => dialogs.Seen.Count == 1 && Current(form) == "home"));
                 Assert.True(Pump(() => ((SiteConfig)Field(form, "config")).Loaded));
-                // A link handed over by a second start: that scan's results, then the fix of the named
-                // finding, which unpaid is the Upgrade dialog with both plans.
-                Assert.True(OpenLink.Put("taldetec://fix?analysisId=link-1&title=Spooler%20stopped"));
+                // A second start hands its link to the running window (this process) and exits: that
+                // scan's results, then the fix of the named finding, unpaid the Upgrade dialog.
+                File.WriteAllText(Path.Combine(TestSite.DataDir, "app.pid"), Process.GetCurrentProcess().Id.ToString());
+                using (Process second = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(MainForm).Assembly.Location +
+                    "\" \"taldetec://fix?analysisId=link-1&title=Spooler%20stopped\"") { UseShellExecute = false }))
+                    Assert.True(second.WaitForExit(30000));
                 Assert.True(Pump(() => dialogs.Seen.OfType<UpgradeDialog>().Any()));
                 Assert.Contains("|Fix Pass|", dialogs.Texts[1]);
                 Assert.Contains("|Pro|", dialogs.Texts[1]);
@@ -231,11 +240,24 @@ namespace TaldeTec.Tests
         {
             form = Open();
             Func<string> title = () => All(form).OfType<Label>().First().Text;
-            Call(form, "ScanServerError", new ApiResult { Status = 429, Body = J.Parse("{\"error\":\"free_limit\"}") }, "slow", 7);
+            // A PC's fourth free scan in a month: the site refuses the upload.
+            string hash = SiteTests.Unique("pc"), zip = Path.Combine(TestSite.DataDir, hash + ".zip");
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+                using (var w = new StreamWriter(z.CreateEntry("scan.json").Open())) w.Write("{\"daysBack\":7}");
+            ApiResult link = null;
+            for (int i = 0; i < 4; i++)
+            {
+                link = Api.Call("POST", "/api/app/upload-url", Api.Body("deviceHash", hash), 20, false);
+                if (!link.Ok) break;
+                Api.Put(J.S(link.Body, "uploadUrl"), zip, "application/zip", null);
+                Api.Call("POST", "/api/app/analyze", Api.Body("cloud_storage_path", J.S(link.Body, "cloud_storage_path"), "deviceHash", hash), 20, false);
+            }
+            Assert.Equal(429, link.Status);
+            Call(form, "ScanServerError", link, "slow", 7);
             Assert.Equal("You're out of scans for now", title());
             Call(form, "ScanCollectFailed", new System.ComponentModel.Win32Exception(1223), "slow", true, 7);
             Assert.Equal("Permission wasn't given", title());
-            Call(form, "ScanServerError", new ApiResult { Status = 500 }, "slow", 7);
+            Call(form, "ScanCollectFailed", new FileNotFoundException("PowerShell (pwsh) wasn't found on this computer."), "slow", true, 7);
             Assert.Equal("The scan didn't finish", title());
             Call(form, "ScanCollectFailed", new OperationCanceledException(), "slow", true, 7);
             Assert.Equal("home", Current(form));
