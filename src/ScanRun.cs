@@ -123,7 +123,7 @@ namespace TaldeTec
                 try { running = p != null && !p.HasExited; } catch { }
                 if (running)
                 {
-                    try { File.WriteAllText(Path.Combine(folder, "cancel"), DateTime.Now.ToString("o")); } catch { }
+                    DropCancelFile(folder);
                     KillTree(p);
                     try { running = !p.WaitForExit(2000); } catch { }
                 }
@@ -143,8 +143,14 @@ namespace TaldeTec
             Process p;
             string d;
             lock (gate) { cancelled = true; p = proc; d = dir; }
-            if (d != null) { try { File.WriteAllText(Path.Combine(d, "cancel"), DateTime.Now.ToString("o")); } catch { } }
+            if (d != null) DropCancelFile(d);
             if (p != null) KillTree(p);
+        }
+
+        /// <summary>The file the collector looks for between areas.</summary>
+        private static void DropCancelFile(string folder)
+        {
+            try { File.WriteAllText(Path.Combine(folder, "cancel"), DateTime.Now.ToString("o")); } catch { }
         }
 
         private static void Report(Action<int, string> progress, int done, string area)

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Reflection;
@@ -86,11 +85,6 @@ namespace TaldeTec.Tests
             form.Dispose();
         }
 
-        private static void SetPlan(string email, string plan)
-        {
-            using (var web = new WebClient()) web.UploadString(TestSite.Url + "/__test__/plan", "{\"email\":\"" + email + "\",\"plan\":\"" + plan + "\"}");
-        }
-
         private static string Received(string kind)
         {
             using (var web = new WebClient()) return web.DownloadString(TestSite.Url + "/__test__/received?kind=" + kind);
@@ -99,12 +93,7 @@ namespace TaldeTec.Tests
         /// <summary>A scan of this PC made of the given collector files, analysed by the site.</summary>
         private static ScanResult Analysed(string token, string file, string json)
         {
-            string zip = Path.Combine(TestSite.DataDir, SiteTests.Unique("scan") + ".zip");
-            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                using (var w = new StreamWriter(z.CreateEntry("scan.json").Open())) w.Write("{\"computerName\":\"TEST-PC\",\"daysBack\":7,\"elevated\":true}");
-                using (var w = new StreamWriter(z.CreateEntry(file).Open())) w.Write(json);
-            }
+            string zip = TestSite.Zip("scan.json", "{\"computerName\":\"TEST-PC\",\"daysBack\":7,\"elevated\":true}", file, json);
             ApiResult link = Api.Call("POST", "/api/app/upload-url", Api.Body("deviceHash", Device.Hash), 20, true, token);
             Assert.Null(Api.Put(J.S(link.Body, "uploadUrl"), zip, J.S(link.Body, "contentType"), null));
             ApiResult res = Api.Call("POST", "/api/app/analyze", Api.Body("cloud_storage_path", J.S(link.Body, "cloud_storage_path"),
@@ -190,7 +179,7 @@ namespace TaldeTec.Tests
             string email = SiteTests.Unique("fix") + "@example.com", token = SiteTests.Token(email);
             ScanResult scan = Analysed(token, "services.json", "{\"stoppedAutomatic\":[{\"name\":\"Spooler\",\"displayName\":\"Print Spooler\"}]}");
             object issue = scan.Issues.Single(i => Issue.Id(i) == "stopped-services");
-            SetPlan(email, "pro");
+            TestSite.SetPlan(email, "pro");
             TokenStore.Save(token);
             form = Open();
             Assert.True(Pump(() => ((Account)Field(form, "me")).PaidOnThisPc));
@@ -228,7 +217,7 @@ namespace TaldeTec.Tests
             // kept scan file is sent again.
             bool overlay = false;
             ((Panel)Field(form, "host")).ControlAdded += (o, e) => overlay |= e.Control is UnlockOverlay;
-            SetPlan(email, "pro");
+            TestSite.SetPlan(email, "pro");
             Call(form, "RefreshAccount", (Action)null);
             Assert.True(Pump(() => ((ScanResult)Field(form, "last")).IsPro && !All(form).OfType<UnlockOverlay>().Any(), 60));
             Assert.True(overlay);
@@ -241,9 +230,7 @@ namespace TaldeTec.Tests
             form = Open();
             Func<string> title = () => All(form).OfType<Label>().First().Text;
             // A PC's fourth free scan in a month: the site refuses the upload.
-            string hash = SiteTests.Unique("pc"), zip = Path.Combine(TestSite.DataDir, hash + ".zip");
-            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
-                using (var w = new StreamWriter(z.CreateEntry("scan.json").Open())) w.Write("{\"daysBack\":7}");
+            string hash = SiteTests.Unique("pc"), zip = TestSite.Zip("scan.json", "{\"daysBack\":7}");
             ApiResult link = null;
             for (int i = 0; i < 4; i++)
             {

@@ -102,12 +102,8 @@ namespace TaldeTec.Tests
         public void UnlockNeedsAPaidPlanOnThisPc()
         {
             string email = Unique("paid") + "@example.com", token = Token(email), hash = Unique("hash");
-            string zip = Path.Combine(TestSite.DataDir, Unique("scan") + ".zip");
-            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
-            {
-                using (var w = new StreamWriter(z.CreateEntry("scan.json").Open())) w.Write("{\"computerName\":\"TEST-PC\",\"daysBack\":7}");
-                using (var w = new StreamWriter(z.CreateEntry("storage.json").Open())) w.Write("{\"volumes\":[{\"name\":\"C:\",\"sizeGb\":200,\"freeGb\":3}]}");
-            }
+            string zip = TestSite.Zip("scan.json", "{\"computerName\":\"TEST-PC\",\"daysBack\":7}",
+                                      "storage.json", "{\"volumes\":[{\"name\":\"C:\",\"sizeGb\":200,\"freeGb\":3}]}");
             Func<bool, ApiResult> analyze = unlock =>
             {
                 ApiResult link = Call("POST", "/api/app/upload-url", Api.Body("deviceHash", hash), token);
@@ -124,8 +120,7 @@ namespace TaldeTec.Tests
             Assert.Equal("clear-temp", FixPlan.From(disk).Runnable.First().Action.Id);
             Assert.Equal(403, analyze(true).Status);
 
-            using (var web = new WebClient())
-                web.UploadString(TestSite.Url + "/__test__/plan", "{\"email\":\"" + email + "\",\"plan\":\"pro\"}");
+            TestSite.SetPlan(email, "pro");
             Assert.True(new Account(Call("GET", "/api/app/me", null, token).Body).PaidOnThisPc);
             Assert.True(J.B(analyze(true).Body, "isPro"));
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -23,6 +24,22 @@ namespace TaldeTec.Tests
     {
         public static string Root, Url, DataDir, UpdateFile;
         private static Process site;
+
+        /// <summary>A scan zip in the collector's format, from pairs of file name and JSON text.</summary>
+        internal static string Zip(params string[] nameAndJson)
+        {
+            string zip = Path.Combine(DataDir, Guid.NewGuid().ToString("N") + ".zip");
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+                for (int i = 0; i + 1 < nameAndJson.Length; i += 2)
+                    using (var w = new StreamWriter(z.CreateEntry(nameAndJson[i]).Open())) w.Write(nameAndJson[i + 1]);
+            return zip;
+        }
+
+        /// <summary>The stand-in's test-only call that sets an account's plan.</summary>
+        internal static void SetPlan(string email, string plan)
+        {
+            using (var web = new WebClient()) web.UploadString(Url + "/__test__/plan", "{\"email\":\"" + email + "\",\"plan\":\"" + plan + "\"}");
+        }
 
         internal static void Start()
         {
