@@ -2,7 +2,7 @@
 """A plain stand-in for the maker's website (sign-in, billing and analysis), for running the app here.
 
 One server on 127.0.0.1, Python 3 standard library only, state in memory. It answers the routes the
-app calls (see /work/shared/site-contract.md) and works out every answer from what it is sent: the
+app calls and works out every answer from what it is sent: the
 analysis reads the uploaded scan zip and derives its findings from the collector's files.
 Payment is not possible here: accounts stay on the free plan. Only the test call POST /__test__/plan
 changes an account's plan.
