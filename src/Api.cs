@@ -76,7 +76,12 @@ namespace TaldeTec
                 // so it is read like a success.
                 HttpWebResponse resp = ex.Response as HttpWebResponse;
                 if (resp != null)
-                    using (resp) Read(resp, res);
+                {
+                    // An error body that fails to read, such as a connection dropped mid-body,
+                    // keeps the status and gives the read's own error text.
+                    try { using (resp) Read(resp, res); }
+                    catch (Exception readEx) { res.Error = readEx.Message; }
+                }
                 else
                     res.Error = ex.Message;
             }

@@ -68,7 +68,7 @@ namespace TaldeTec
                     Line(g,p, 12,9.5f, 12,14); Dot(g,fill, 12,17, 1.2f);
                     break;
                 case "logo":
-                    g.DrawPath(p, RoundRect(3.2f,4,17.6f,11.6f,1.6f));
+                    using (GraphicsPath frame = RoundRect(3.2f,4,17.6f,11.6f,1.6f)) g.DrawPath(p, frame);
                     Line(g,p, 12,15.6f, 12,19.4f); Line(g,p, 8.6f,19.6f, 15.4f,19.6f);
                     g.DrawLines(p, Pts(5.6f,10.4f, 8.2f,10.4f, 9.6f,7.6f, 11.8f,13.2f, 13.6f,9, 14.6f,10.4f, 18.4f,10.4f));
                     break;

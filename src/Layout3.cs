@@ -51,7 +51,7 @@ namespace TaldeTec
         private bool Fill { get { return "flex".Equals(Tag as string); } }
 
         private bool Centered { get { return TextAlign == ContentAlignment.MiddleCenter || TextAlign == ContentAlignment.TopCenter || TextAlign == ContentAlignment.BottomCenter; } }
-        private bool RightAligned { get { return TextAlign == ContentAlignment.MiddleRight || TextAlign == ContentAlignment.TopRight; } }
+        private bool RightAligned { get { return TextAlign == ContentAlignment.MiddleRight || TextAlign == ContentAlignment.TopRight || TextAlign == ContentAlignment.BottomRight; } }
         private const TextFormatFlags Flags = TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding;
         private bool fitting;
 

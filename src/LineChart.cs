@@ -79,12 +79,12 @@ namespace TaldeTec
             Rectangle plot = Plot;
 
             Font small = UI.F(8f);
-            using (Pen grid = new Pen(C.Border))
+            using (Pen grid = new Pen(C.Border), baseline = new Pen(C.BorderStrong))
             {
                 for (int v = 0; v <= 100; v += 25)
                 {
                     float y = Y(v);
-                    g.DrawLine(v == 0 ? new Pen(C.BorderStrong) : grid, plot.X, y, plot.Right, y);
+                    g.DrawLine(v == 0 ? baseline : grid, plot.X, y, plot.Right, y);
                     TextRenderer.DrawText(g, v.ToString(), small,
                         new Rectangle(0, (int)y - UI.P(8), plot.X - UI.P(6), UI.P(16)),
                         C.Muted, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);

@@ -73,7 +73,7 @@ internal class Segmented : Painted {
         if (h != hot) { hot = h; Invalidate(); }
         base.OnMouseMove(e);
     }
-    protected override void OnMouseLeave(EventArgs e) { hot = -1; base.OnMouseLeave(e); }
+    protected override void OnMouseLeave(EventArgs e) { hot = -1; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnMouseClick(MouseEventArgs e) {
         int h = hits.FindIndex(r => r.Contains(e.Location));
         // Taking focus here lets the arrow keys move on from the tab just clicked.
