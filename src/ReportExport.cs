@@ -65,7 +65,7 @@ namespace TaldeTec
                 }
                 html.Append("</div>");
             }
-            html.Append("<footer>Findings are likely causes, not certainties. Created by TaldeTec ").Append("3.0.1").Append(" · taldetec.example</footer></div></body></html>");
+            html.Append("<footer>Findings are likely causes, not certainties. Created by TaldeTec ").Append(AppInfo.Version).Append(" · taldetec.example</footer></div></body></html>");
             return html.ToString();
         }
 

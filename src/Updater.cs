@@ -19,10 +19,10 @@ namespace TaldeTec
         public string Latest = string.Empty, MinSupported = string.Empty, DownloadUrl = string.Empty, Sha256 = string.Empty, NotesUrl = string.Empty;
 
         // Newer than this build, and the address/hash came from checkup.example.
-        public bool Available { get { return Latest.Length > 0 && AppInfo.CompareVersions(Latest, "3.0.1") > 0 && Installable; } }
+        public bool Available { get { return Latest.Length > 0 && AppInfo.CompareVersions(Latest, AppInfo.Version) > 0 && Installable; } }
 
         // This build is too old to be supported any more. Set by hand in update.json.
-        public bool Required { get { return MinSupported.Length > 0 && AppInfo.CompareVersions("3.0.1", MinSupported) < 0; } }
+        public bool Required { get { return MinSupported.Length > 0 && AppInfo.CompareVersions(AppInfo.Version, MinSupported) < 0; } }
 
         // Never true off the publisher's domain: update.json is fetched over HTTPS too,
         // but "the file we were pointed at is signed" only means something if the pointer itself is trusted.
