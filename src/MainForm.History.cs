@@ -7,8 +7,7 @@ using System.Windows.Forms;
 namespace TaldeTec
 {
     /// <summary>The shell: top bar + sidebar + scrolling content, and every
-    /// page the user sees. This is the v3 visual language applied to the
-    /// working product.</summary>
+    /// page the user sees.</summary>
     internal partial class MainForm : Form
     {
         private void FillChart()

@@ -34,7 +34,7 @@ namespace TaldeTec
                 row.Add(KindBadge(it));
                 var t = row.Add(UI.LS(Widgets.Trunc(it.Title, 48), 9));
                 t.Flex();
-                ((WrapLabel)t).Ellipsis = true;
+                t.Ellipsis = true;
                 row.Add(UI.L(it.When.ToString("MMM d"), 8.5f, false, UI.Muted));
                 card.Add(row);
             }
