@@ -139,10 +139,10 @@ namespace TaldeTec
                 Row row = new Row { Gap = UI.P(10) };
                 row.Add(new IconBox(icon, fore, back, 22) { Circle = true });
                 row.Add(Layouts.Flex(UI.L(Issue.Title(i), 9.5f)));
-                string rule;
+                string word;
                 Color fg, bg;
-                UI.Severity(Issue.Rank(i), out rule, out fg, out bg);
-                row.Add(new Badge(rule, fg, bg));
+                UI.Severity(Issue.Rank(i), out word, out fg, out bg);
+                row.Add(new Badge(word, fg, bg));
                 result.Add(row);
             }
         }

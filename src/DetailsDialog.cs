@@ -21,12 +21,12 @@ namespace TaldeTec
         public DetailsDialog(Object issue, Boolean canFix, String noFixNote = null)
             : base("Details", 680)
         {
-            String rank;
-            Color tint;
-            Color text;
-            UI.Severity(Issue.Rank(issue), out rank, out tint, out text);
+            String word;
+            Color fore;
+            Color back;
+            UI.Severity(Issue.Rank(issue), out word, out fore, out back);
             Row badges = Body.Add(new Row { Gap = UI.P(8) });
-            badges.Add(new Badge(rank, tint, text, null, 8f));
+            badges.Add(new Badge(word, fore, back, null, 8f));
             badges.Add(UI.L(Issue.Category(issue), 8.5f, false, UI.Muted));
             if (Issue.Matches(issue))
             {
@@ -50,10 +50,10 @@ namespace TaldeTec
                     Fill = UI.C.BlueSoft, Edge = UI.C.BlueEdge, Accent = UI.C.Blue, Radius = 8,
                     Padding = new Padding(UI.P(16), UI.P(10), UI.P(14), UI.P(10))
                 };
-                Row also = new Row { Gap = UI.P(10), CenterV = false };
-                also.Add(new IconBox("info", UI.C.Link, UI.Card, 22) { Circle = true });
-                also.Add(Layouts.Flex(UI.L(noFixNote, 9f, false, UI.C.Text2)));
-                explain.Add(also);
+                Row noteRow = new Row { Gap = UI.P(10), CenterV = false };
+                noteRow.Add(new IconBox("info", UI.C.Link, UI.Card, 22) { Circle = true });
+                noteRow.Add(Layouts.Flex(UI.L(noFixNote, 9f, false, UI.C.Text2)));
+                explain.Add(noteRow);
                 Body.Add(explain);
             }
 
@@ -179,28 +179,28 @@ namespace TaldeTec
             }
             Int32 repairs = all.Count;
             // Distinct finding titles, in the order chosen.
-            List<String> sent = new List<String>();
+            List<String> titles = new List<String>();
             foreach (FixPlan plan in plans)
             {
-                if (!String.IsNullOrEmpty(plan.IssueTitle) && !sent.Contains(plan.IssueTitle))
+                if (!String.IsNullOrEmpty(plan.IssueTitle) && !titles.Contains(plan.IssueTitle))
                 {
-                    sent.Add(plan.IssueTitle);
+                    titles.Add(plan.IssueTitle);
                 }
             }
 
             Body.Add(UI.L("Here's what you're about to let this program run", 14f, true));
             Body.Add(UI.L("Everything below is written down in full. When you say so, it's run exactly as written — read it first if you'd rather check each line yourself.", 9.5f, false, UI.C.Text2));
             // Without finding titles, a plural count of problems is shown instead of a list.
-            Body.Add(UI.L(Widgets.Plural(repairs, "repair") + " for " + (sent.Count == 0 ? Widgets.Plural(plans.Count, "problem") : "these problems:"), 9.5f, false, UI.C.Text2));
+            Body.Add(UI.L(Widgets.Plural(repairs, "repair") + " for " + (titles.Count == 0 ? Widgets.Plural(plans.Count, "problem") : "these problems:"), 9.5f, false, UI.C.Text2));
 
             Card facts = new Card
             {
                 Fill = UI.C.Bg, Radius = 8, Padding = new Padding(UI.P(18), UI.P(10), UI.P(18), UI.P(12)),
                 Gap = UI.P(6)
             };
-            if (sent.Count > 0)
+            if (titles.Count > 0)
             {
-                facts.Add(UI.L(String.Join(" • ", sent.ToArray()), 9f, false, UI.C.Text2));
+                facts.Add(UI.L(String.Join(" • ", titles.ToArray()), 9f, false, UI.C.Text2));
             }
             Body.Add(facts);
 
@@ -246,8 +246,8 @@ namespace TaldeTec
             if (blocked > 0)
             {
                 // Reuses the rank 1 (medium) severity colours for the held-back badge.
-                UI.Severity(1, out String held, out Color heldTint, out Color heldText);
-                Body.Add(new Badge(blocked + " held back from running automatically", heldTint, heldText, null, 8f));
+                UI.Severity(1, out String held, out Color heldFore, out Color heldBack);
+                Body.Add(new Badge(blocked + " held back from running automatically", heldFore, heldBack, null, 8f));
                 Body.Add(UI.L("Some steps aren't safe for the app to run by itself — they could do harm, or need a path or name filled in. "
                     + "Details shows each one with the reason, so you can do it yourself if you're sure.", 8.5f, false, UI.C.Text2));
             }

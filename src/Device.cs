@@ -78,8 +78,8 @@ namespace TaldeTec
                 if (!File.Exists(FilePath)) return null;
                 // CurrentUser scope ties the file to this Windows account; another user or a
                 // damaged file yields null, which means signed out.
-                byte[] enc = ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Salt, DataProtectionScope.CurrentUser);
-                return Encoding.UTF8.GetString(enc);
+                byte[] plain = ProtectedData.Unprotect(File.ReadAllBytes(FilePath), Salt, DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(plain);
             }
             catch { return null; }
         }

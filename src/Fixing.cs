@@ -77,10 +77,10 @@ namespace TaldeTec
         {
             string id = J.S(a, "id", string.Empty).Trim();
             var ps = new Dictionary<string, string>();
-            IDictionary<string, object> pp = J.D(a, "params");
-            if (pp != null)
+            IDictionary<string, object> rawParams = J.D(a, "params");
+            if (rawParams != null)
             {
-                foreach (var kv in pp)
+                foreach (var kv in rawParams)
                 {
                     // Nulls and nested objects are dropped. Other values are formatted with the
                     // invariant culture, so 1.5 stays "1.5" on any locale.
@@ -111,9 +111,9 @@ namespace TaldeTec
             if (cmds.Any(c => c.Action != null))
             {
                 // Only ranked actions move, and only into the positions ranked actions held.
-                var e = cmds.Select((c, i) => new { c, i, r = c.Action != null ? FixActions.OrderRank(c.Action.Id) : 0 }).ToList();
-                var slots = e.Where(x => x.r > 0).Select(x => x.i).ToList();
-                var ranked = e.Where(x => x.r > 0).OrderBy(x => x.r).ThenBy(x => x.i).Select(x => x.c).ToList();
+                var entries = cmds.Select((c, i) => new { c, i, r = c.Action != null ? FixActions.OrderRank(c.Action.Id) : 0 }).ToList();
+                var slots = entries.Where(x => x.r > 0).Select(x => x.i).ToList();
+                var ranked = entries.Where(x => x.r > 0).OrderBy(x => x.r).ThenBy(x => x.i).Select(x => x.c).ToList();
                 var ordered = cmds.ToList();
                 // Ranked actions are sorted by rank, ties keeping their original order, then
                 // written back into the slots ranked actions held. Unranked commands never move.
@@ -336,9 +336,9 @@ namespace TaldeTec
             uint code = (uint)raw;
             // Codes above 65535 are shown as 8-digit hex, smaller ones in decimal. Example: 5
             // shows as "5", and -1 shows as "0xFFFFFFFF".
-            string hex = code > ushort.MaxValue ? "0x" + code.ToString("X8") : code.ToString();
+            string codeText = code > ushort.MaxValue ? "0x" + code.ToString("X8") : code.ToString();
             string known;
-            return Known.TryGetValue(code, out known) ? known + " (code " + hex + ")" : "Exit code " + hex;
+            return Known.TryGetValue(code, out known) ? known + " (code " + codeText + ")" : "Exit code " + codeText;
         }
     }
 

@@ -13,7 +13,7 @@ namespace TaldeTec
         public static void Fit(Control c, int w)
         {
             if (w <= 0) return;
-            if (c is WrapLabel w_) w_.FitTo(w);
+            if (c is WrapLabel label) label.FitTo(w);
             else if (c.Tag as string == "natural") { if (c is Stack || c is Row) c.PerformLayout(); return; } // Eigenmaß: passt in den Abschnitt
             else if (c is Btn || c is Badge || c is Ring || c is Toggle || c is CheckMark || c is IconBox || c is Segmented || c is Dropdown) return; // Eigenmaß
             else if (c.Width != w) c.Width = w;
@@ -79,10 +79,10 @@ namespace TaldeTec
             } else if (maxW > 0) {
                 // The wrap width is never below 10 pixels, so a very narrow assigned width still
                 // gives a finite height to measure.
-                Size t2 = TextRenderer.MeasureText(t, Font, new Size(Math.Max(10, maxW - ph), int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
-                sz = new Size((Centered || RightAligned || Fill) ? maxW : Math.Min(maxW, t2.Width + UI.P(4) + ph), t2.Height + pv);
+                Size wrapped = TextRenderer.MeasureText(t, Font, new Size(Math.Max(10, maxW - ph), int.MaxValue), Flags);
+                sz = new Size((Centered || RightAligned || Fill) ? maxW : Math.Min(maxW, wrapped.Width + UI.P(4) + ph), wrapped.Height + pv);
             } else {
-                Size nat = TextRenderer.MeasureText(t, Font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak | TextFormatFlags.NoPadding);
+                Size nat = TextRenderer.MeasureText(t, Font, new Size(int.MaxValue, int.MaxValue), Flags);
                 sz = new Size(nat.Width + UI.P(4) + ph, nat.Height + pv);
             }
             // An empty label keeps its line height but becomes at most 2 pixels wide.

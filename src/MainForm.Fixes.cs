@@ -59,8 +59,8 @@ namespace TaldeTec {
 
       var page = NewPage("fixed", "fixes");
       var center = new Stack { Gap = UI.P(14), Padding = new Padding(UI.P(90), UI.P(18), UI.P(90), 0) };
-      var done = allOk ? UI.C.Green : cancelled ? UI.C.Muted : UI.C.Amber;
-      var burst = new Ring(104) { Value = 100, Bar = done, Track = UI.Mix(done, UI.Bg, 0.8f), Center = allOk ? "✓" : cancelled ? "–" : "!", CenterSize = 28, TextColor = done, Thickness = 9 };
+      var resultColor = allOk ? UI.C.Green : cancelled ? UI.C.Muted : UI.C.Amber;
+      var burst = new Ring(104) { Value = 100, Bar = resultColor, Track = UI.Mix(resultColor, UI.Bg, 0.8f), Center = allOk ? "✓" : cancelled ? "–" : "!", CenterSize = 28, TextColor = resultColor, Thickness = 9 };
       var ringRow = new Row { Center = true };
       ringRow.Add(burst);
       center.Add(ringRow);
@@ -91,14 +91,14 @@ namespace TaldeTec {
         // Per-finding headers only appear with several findings; with one, the page heading
         // already gives its status.
         if (plans.Count > 1) {
-          var grow = new Row { Gap = UI.P(8), Padding = new Padding(0, UI.P(10), 0, UI.P(2)) };
-          grow.Add(UI.LS(plans[g].IssueTitle, 9.5f).Flex());
-          var st2 = issueStatus[g];
-          grow.Add(st2 == "fixed" ? new Badge("Fixed", UI.C.Green, UI.C.GreenSoft, "check") :
-                   st2 == "partial" ? new Badge("Partly fixed", UI.C.Amber, UI.C.AmberSoft) :
-                   st2 == "cancelled" ? new Badge("Cancelled", UI.Muted, UI.C.GraySoft) :
+          var findingRow = new Row { Gap = UI.P(8), Padding = new Padding(0, UI.P(10), 0, UI.P(2)) };
+          findingRow.Add(UI.LS(plans[g].IssueTitle, 9.5f).Flex());
+          var findingStatus = issueStatus[g];
+          findingRow.Add(findingStatus == "fixed" ? new Badge("Fixed", UI.C.Green, UI.C.GreenSoft, "check") :
+                   findingStatus == "partial" ? new Badge("Partly fixed", UI.C.Amber, UI.C.AmberSoft) :
+                   findingStatus == "cancelled" ? new Badge("Cancelled", UI.Muted, UI.C.GraySoft) :
                    new Badge("Didn't work", UI.C.Red, UI.C.RedSoft));
-          card.Add(grow);
+          card.Add(findingRow);
         }
         for (int i = 0; i < cmds.Count; i++) {
           if (groupOf[i] != g) continue;
@@ -168,12 +168,12 @@ namespace TaldeTec {
           card.Add(UI.L(last.Issues.Count == 0 ? "Your last scan found nothing to fix." : (ResultsPaid || last.IsPro ? "Everything the app can fix from this scan is done. Scan again to check your PC." : "Fixes from this scan unlock with Fix Pass or Pro."), 9.5f, color: UI.Muted));
         // Only the first eight ready findings are listed.
         foreach (var i in ready.Take(8)) {
-          string lbl; Color tac, pac;
-          UI.Severity(Issue.Rank(i), out lbl, out tac, out pac);
+          string word; Color fg, bg;
+          UI.Severity(Issue.Rank(i), out word, out fg, out bg);
           var row = new Row { Gap = UI.P(12), Padding = new Padding(0, UI.P(8), 0, UI.P(8)) };
-          row.Add(new Badge(lbl, tac, pac));
+          row.Add(new Badge(word, fg, bg));
           var title = row.Add(UI.LS(Issue.Title(i), 9.5f).Flex());
-          ((WrapLabel)title).Ellipsis = true;
+          title.Ellipsis = true;
           row.Add(UI.L(Issue.Estimate(i), 8.5f, color: UI.Muted));
           // Copies the loop variable into a local so each click handler captures its own finding.
           object item = i;
@@ -186,12 +186,12 @@ namespace TaldeTec {
       var fixes = SafeHistory().Where(h => h.Kind == "fix").Take(40).ToList();
       page.Add(UI.Kicker("Fix history"));
       if (fixes.Count == 0) {
-        var e = new Card { Gap = UI.P(12), Padding = new Padding(UI.P(22), UI.P(18), UI.P(22), UI.P(18)) };
-        e.Add(UI.L("No fixes yet. After a scan, choose “Fix it” on a finding. You'll see exactly what will run before anything changes.", 10, color: UI.Muted));
+        var empty = new Card { Gap = UI.P(12), Padding = new Padding(UI.P(22), UI.P(18), UI.P(22), UI.P(18)) };
+        empty.Add(UI.L("No fixes yet. After a scan, choose “Fix it” on a finding. You'll see exactly what will run before anything changes.", 10, color: UI.Muted));
         var go = new Row { Gap = UI.P(10) };
         go.Add(new Btn(last != null ? "Go to results" : "Scan my PC", Btn.Kind.Primary)).Click += (s, ev) => Go(last != null ? "results" : "home");
-        e.Add(go);
-        page.Add(e);
+        empty.Add(go);
+        page.Add(empty);
       }
       var col = new Stack { Gap = UI.P(8) };
       foreach (var f in fixes) col.Add(HistoryRow(f));

@@ -76,7 +76,7 @@ namespace TaldeTec
             {
                 // Runs at once when already on the UI thread, and is queued otherwise. Either way
                 // the call returns without waiting.
-                if (InvokeRequired) BeginInvoke((Action)a);
+                if (InvokeRequired) BeginInvoke(a);
                 else a();
             }
             catch (InvalidOperationException) { } // window closed while we were waiting
@@ -351,11 +351,11 @@ namespace TaldeTec
                 // Only findings at the group's worst severity are counted. Two warnings plus one
                 // tip shows "2 warnings".
                 var inWorst = g.Count(i => Issue.Rank(i) == worst);
-                Color on, _b2; string w2; UI.Severity(worst, out w2, out on, out _b2);
+                Color fg, bg; string word; UI.Severity(worst, out word, out fg, out bg);
                 var noun = worst == 0 ? "serious" : (worst == 1
                     ? (inWorst == 1 ? "warning" : "warnings") : (inWorst == 1 ? "tip" : "tips"));
                 var line = new Row { Gap = UI.P(6) };
-                line.Add(UI.L("●", 9f, true, on));
+                line.Add(UI.L("●", 9f, true, fg));
                 line.Add(Layouts.Flex(UI.L(inWorst + " " + noun, 12f, true)));
                 card.Add(line);
                 card.Add(UI.L(Widgets.Trunc(Issue.Title(g.OrderBy(Issue.Rank).First()), 60), 8.5f, false, UI.Muted));

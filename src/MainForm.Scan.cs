@@ -248,8 +248,8 @@ namespace TaldeTec
             // seconds.
             uiTimer.Tick += delegate
             {
-                var e = DateTime.Now - started;
-                stages.CurrentSub = (stage == "collect" ? "In progress · " : string.Empty) + Widgets.Duration(e);
+                var elapsed = DateTime.Now - started;
+                stages.CurrentSub = (stage == "collect" ? "In progress · " : string.Empty) + Widgets.Duration(elapsed);
                 if (stage == "collect") stages.Invalidate();
                 if (stage == "analyze" && ring.Value < 98)
                 {

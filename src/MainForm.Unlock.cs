@@ -318,7 +318,7 @@ namespace TaldeTec
         }
 
         /// <summary>The Back / Home bar of a page opened on its own.</summary>
-        private Header ResultsHeader()
+        private Header PageHeader()
         {
             Header head = new Header();
             head.Home.Click += delegate { Go("home"); };
@@ -341,9 +341,9 @@ namespace TaldeTec
             // screen.
             current = "signin";
 
-            Header head = ResultsHeader();
+            Header head = PageHeader();
             head.Back.Visible = true;
-            head.HomeEnabled = false;
+            head.HomeVisible = false;
             NewPage("signin", string.Empty).Add(head);
 
             Panel area = Workspace();
@@ -416,11 +416,11 @@ namespace TaldeTec
             head.Height = Math.Max(head.Height, head.Back.Bottom + UI.P(12));
             head.PerformLayout();
 
-            Action<String, String> fail = delegate(String h, String m)
+            Action<String, String> fail = delegate(String title, String message)
             {
                 stop();
-                headline.Text = h;
-                info.Text = m;
+                headline.Text = title;
+                info.Text = message;
                 codeRow.Visible = false;
                 failed = true;
                 again.Text = "Try again";
@@ -571,7 +571,7 @@ namespace TaldeTec
             Home = Add(new Btn("Home", Btn.Kind.Ghost, "home"));
         }
 
-        public Boolean HomeEnabled
+        public Boolean HomeVisible
         {
             get { return Home.Visible; }
             set { Home.Visible = value; }

@@ -188,9 +188,9 @@ namespace TaldeTec
             if (count > 0)
             {
                 // Counts over 99 show as "99+" so the badge stays narrow.
-                string s2 = count > 99 ? "99+" : count.ToString();
+                string countText = count > 99 ? "99+" : count.ToString();
                 Font f = UI.F(7.5f, true);
-                Size m = TextRenderer.MeasureText(s2, f);
+                Size m = TextRenderer.MeasureText(countText, f);
                 // The pill is 10px wider than the text and ends 12px before the right edge,
                 // centered vertically.
                 Rectangle r = new Rectangle(Width - m.Width - UI.P(22), (Height - UI.P(18)) / 2, m.Width + UI.P(10), UI.P(18));
@@ -200,7 +200,7 @@ namespace TaldeTec
                 {
                     g.FillPath(b, p);
                 }
-                TextRenderer.DrawText(g, s2, f, r, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, countText, f, r, Color.White, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             }
         }
     }

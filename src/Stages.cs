@@ -45,12 +45,12 @@ namespace TaldeTec
                     TextRenderer.DrawText(g, (i + 1).ToString(), UI.F(8.5f, true), dotRect,
                         on ? Color.White : C.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
-                Font serif = UI.F(9.5f, false, true);
+                Font titleFont = UI.F(9.5f, false, true);
                 Font small = UI.F(8.5f);
                 int tx = x + dot + UI.P(10);
                 Color label = done || on ? C.Text : C.Muted;
-                Size w = TextRenderer.MeasureText(Titles[i], serif);
-                TextRenderer.DrawText(g, Titles[i], serif, new Point(tx, Height / 2 - w.Height + UI.P(1)), label);
+                Size titleSize = TextRenderer.MeasureText(Titles[i], titleFont);
+                TextRenderer.DrawText(g, Titles[i], titleFont, new Point(tx, Height / 2 - titleSize.Height + UI.P(1)), label);
                 // A non-empty CurrentSub replaces the current step's detail; done steps always
                 // read "Done".
                 string sub = on && !string.IsNullOrEmpty(CurrentSub) ? CurrentSub : done ? "Done" : Subs[i];
@@ -60,7 +60,7 @@ namespace TaldeTec
                 {
                     // The connector starts past whichever is wider, title or detail, so it never
                     // crosses the text.
-                    int lineX = tx + Math.Max(w.Width, TextRenderer.MeasureText(sub, small).Width) + UI.P(12);
+                    int lineX = tx + Math.Max(titleSize.Width, TextRenderer.MeasureText(sub, small).Width) + UI.P(12);
                     int end = (i + 1) * cell - UI.P(12);
                     // When the text fills the cell no connector is drawn.
                     if (end > lineX)

@@ -143,8 +143,8 @@ namespace TaldeTec
         /// Small is set after the constructor has sized the button, so the chip has to be measured
         /// again with the smaller font and height.
         /// </summary>
-        public static Btn Chip(string text) { return new Btn(text, Kind.Dark) { Small = true }.Resize2(); }
-        private Btn Resize2() { SizeToText(); return this; }
+        public static Btn Chip(string text) { return new Btn(text, Kind.Dark) { Small = true }.SizedToText(); }
+        private Btn SizedToText() { SizeToText(); return this; }
 
         public Font TextFont
         {
